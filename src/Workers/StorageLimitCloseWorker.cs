@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Plugin.AutoClosing.App.Handlers;
 using Plugin.AutoClosing.App.Models.Config;
+using Plugin.AutoClosing.App.Models.Enums;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Kitchen;
 using Resto.Front.Api.Data.Orders;
