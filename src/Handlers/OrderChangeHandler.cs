@@ -289,7 +289,7 @@ namespace Plugin.AutoClosing.App.Handlers
 
                 if (order.Status != OrderStatus.Deleted &&
                     order.IsPaid() && 
-                    order.CheckAutoClosing() && 
+                    !order.CheckAutoClosing() && 
                     order.IsActive() &&
                     !order.IsClosed())
                 {
@@ -320,7 +320,7 @@ namespace Plugin.AutoClosing.App.Handlers
                 if (!kitchenOrder.BaseOrderId.IsActive())
                     return;
 
-                if (!kitchenOrder.BaseOrderId.CheckAutoClosing())
+                if (kitchenOrder.BaseOrderId.CheckAutoClosing())
                     return;
 
                 var order = PluginContext.Operations.TryGetOrderById(kitchenOrder.BaseOrderId);
