@@ -39,7 +39,7 @@ namespace FrontHost
 			}
 			foreach (var data in input.KitchenOrders)
 			{
-				var kitchenOrder = new KitchenOrder { Number = data.Number };
+				var kitchenOrder = new KitchenOrder { Id = data.Id ?? Guid.NewGuid(), Number = data.Number };
 				data.ApplyTo(kitchenOrder, office);
 				office.Add(kitchenOrder);
 			}
@@ -129,6 +129,7 @@ namespace FrontHost
 	public class KitchenOrderData
 	{
 		public int Number;
+		public Guid? Id;
 		public int? Order;
 		public KitchenOrderProcessingStatus? Status;
 		public int? Items;
