@@ -44,10 +44,10 @@ namespace Plugin.AutoClosing.App.Tests
 		}
 
 		/// <summary>
-		/// Delivery-status mode where the named V1 rule is active with one flag set.
+		/// Delivery-status mode (or the given one) where the named V1 rule is active with one flag set.
 		/// </summary>
-		internal static string V1(string rule, string flag) =>
-			Settings("DeliveryStatus", new Dictionary<string, object> { ["VersionType"] = "V1", [rule] = new Dictionary<string, bool> { ["IsActive"] = true, [flag] = true } });
+		internal static string V1(string rule, string flag, string closedType = "DeliveryStatus") =>
+			Settings(closedType, new Dictionary<string, object> { ["VersionType"] = "V1", [rule] = new Dictionary<string, bool> { ["IsActive"] = true, [flag] = true } });
 
 		private static string Settings(string closedType, object version) =>
 			JsonConvert.SerializeObject(new { ClosedTypes = new { ClosedType = closedType }, Versions = new[] { version } });

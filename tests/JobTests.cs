@@ -142,6 +142,9 @@ namespace Plugin.AutoClosing.App.Tests
 			Assert.Contains("Resto.Front.Api.OrderClosingPlugin.CancelledLimit", overdue.ExternalData.Keys);
 			Assert.Equal(OrderStatus.New, recent.Status);
 			Assert.Equal(100, recent.ProcessedPaymentsSum);
+
+			// Order-status settings without a V2 section hold no storage limits: the plug-in still starts.
+			Host.Start(office, Host.V1("DeliveryStatusCloseRule", "IsClosingDeliveredStatus", "OrderStatus")).Dispose();
 		}
 	}
 }

@@ -391,8 +391,8 @@ namespace Plugin.AutoClosing.App.Handlers
                     // Otherwise the trimmed names must match exactly and case-sensitively, and the
                     // first match wins when names repeat. With no match the order is left alone.
                     var source = string.IsNullOrWhiteSpace(sourceName) 
-                        ? pluginV2.OrderSources.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.Name)) 
-                        : pluginV2.OrderSources.FirstOrDefault(x => x.Name?.Trim() == sourceName);
+                        ? pluginV2?.OrderSources.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.Name)) 
+                        : pluginV2?.OrderSources.FirstOrDefault(x => x.Name?.Trim() == sourceName);
 
                     if (source == null)
                         return;
@@ -490,8 +490,8 @@ namespace Plugin.AutoClosing.App.Handlers
                 var sourceName = deliveryOrder.OriginName?.Trim();
                     
                 var source = string.IsNullOrWhiteSpace(sourceName) 
-                    ? pluginV2.OrderSources.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.Name)) 
-                    : pluginV2.OrderSources.FirstOrDefault(x => x.Name?.Trim() == sourceName);
+                    ? pluginV2?.OrderSources.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.Name)) 
+                    : pluginV2?.OrderSources.FirstOrDefault(x => x.Name?.Trim() == sourceName);
 
                 if (source == null)
                 {
@@ -597,8 +597,8 @@ namespace Plugin.AutoClosing.App.Handlers
                 var sourceName = deliveryOrder.OriginName?.Trim();
                     
                 var source = string.IsNullOrWhiteSpace(sourceName) 
-                    ? pluginV2.OrderSources.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.Name)) 
-                    : pluginV2.OrderSources.FirstOrDefault(x => x.Name?.Trim() == sourceName);
+                    ? pluginV2?.OrderSources.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.Name)) 
+                    : pluginV2?.OrderSources.FirstOrDefault(x => x.Name?.Trim() == sourceName);
 
                 if (source == null)
                 {

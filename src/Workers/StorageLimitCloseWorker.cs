@@ -39,7 +39,7 @@ namespace Plugin.AutoClosing.App.Workers
 				// type. "Dine-in, Takeaway" with limit 30 yields two constraints, both limited to
 				// 30 minutes. Sources with no active setting or a limit of zero or less are
 				// skipped.
-				constraints = pluginConfig.OrderSources
+				constraints = pluginConfig?.OrderSources
 					?.Where(x => (x.CloseStorageLimitOrders?.IsActive ?? false)
 						&& x.CloseStorageLimitOrders.StorageLimit > 0)
 					.SelectMany(os => os.CloseStorageLimitOrders.OrderTypes.Split(',').Select(x => x.Trim()).ToList()
