@@ -39,6 +39,7 @@ namespace Plugin.AutoClosing.App.Tests
 			office.Add(unpaid);
 			using (Host.Start(office, Host.V2("CloseCommonOrders", "Bill")))
 			{
+				Assert.False(unpaid.CheckAutoClosing());
 				office.Update(paid, o => o.Status = OrderStatus.Bill);
 				Assert.True(paid.CheckAutoClosing());
 

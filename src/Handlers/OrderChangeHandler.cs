@@ -39,7 +39,7 @@ namespace Plugin.AutoClosing.App.Handlers
             // timer exists.
             foreach (var currentOrder in PluginContext.Operations.GetOrders(true, false))
             {
-                OrderHandle(currentOrder);
+                OrderHandle(new EntityChangedEventArgs<IOrder>(currentOrder, EntityEventType.Updated));
             }
 
             var pluginConfig = PluginContext.PluginConfig;
