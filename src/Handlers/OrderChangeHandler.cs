@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Collections.Generic;
@@ -31,7 +32,7 @@ namespace Plugin.AutoClosing.App.Handlers
         /// <summary>
         /// Флаг прорисовки в процессе
         /// </summary>
-        private bool updateInProgress = false;
+        private int updateInProgress = 0;
 
         public OrderChangeHandler()
         {
@@ -110,13 +111,11 @@ namespace Plugin.AutoClosing.App.Handlers
             // Both timers share this flag, so a tick that finds a pass running is skipped rather
             // than queued. A two-minute kitchen sweep therefore suppresses storage checks until it
             // finishes.
-            if (updateInProgress)
+            if (Interlocked.CompareExchange(ref updateInProgress, 1, 0) != 0)
                 return;
 
             try
             {
-                updateInProgress = true;
-
                 var dataList = ExternalDataStorage.GetDataToRead().Where(x =>
                 {
                     // An entry without a base order id is kept so the loop below can resolve it
@@ -214,20 +213,19 @@ namespace Plugin.AutoClosing.App.Handlers
             finally
             {
                 // Cleared in finally so that an exception does not block all later ticks.
-                updateInProgress = false;
+                Interlocked.Exchange(ref updateInProgress, 0);
             }
         }
 
         private void CheckKitchenOrder(long obj)
         {
-            if (updateInProgress)
+            if (Interlocked.CompareExchange(ref updateInProgress, 1, 0) != 0)
                 return;
 
             try
             {
                 PluginContext.Logger.Info("Start CheckKitchenOrder");
                 
-                updateInProgress = true;
                 //Примечание: поллинг всех кухонных заказов
                 PluginContext.Operations.GetKitchenOrders(false).ToList()
                     .ForEach(x =>
@@ -243,7 +241,7 @@ namespace Plugin.AutoClosing.App.Handlers
             }
             finally
             {
-                updateInProgress = false;
+                Interlocked.Exchange(ref updateInProgress, 0);
                 
                 PluginContext.Logger.Info("Finish CheckKitchenOrder");
             }
