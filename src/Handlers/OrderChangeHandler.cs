@@ -55,14 +55,14 @@ namespace Plugin.AutoClosing.App.Handlers
 
                 if (usePolling)
                 {
-                    var prescoreDisposables = new System.Reactive.Disposables.CompositeDisposable();
+                    var pollingDisposables = new System.Reactive.Disposables.CompositeDisposable();
 
                     // Observable.Interval fires first after one full period. Storage is read every
                     // 1.5 s, and all kitchen orders are swept every 2 min (120000 ms).
-                    prescoreDisposables.Add(Observable.Interval(TimeSpan.FromMilliseconds(1500)).Subscribe(CheckExternalStorage));
-                    prescoreDisposables.Add(Observable.Interval(TimeSpan.FromMilliseconds(120000)).Subscribe(CheckKitchenOrder));
+                    pollingDisposables.Add(Observable.Interval(TimeSpan.FromMilliseconds(1500)).Subscribe(CheckExternalStorage));
+                    pollingDisposables.Add(Observable.Interval(TimeSpan.FromMilliseconds(120000)).Subscribe(CheckKitchenOrder));
 
-                    subscriptions = prescoreDisposables;
+                    subscriptions = pollingDisposables;
 
                     return;
                 }
