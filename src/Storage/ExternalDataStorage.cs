@@ -65,9 +65,9 @@ namespace Plugin.AutoClosing.App.Storage
 			File.WriteAllText(filePath, JsonConvert.SerializeObject(data));
 		}
 
-		internal static KitchenOrderData GetData(Guid OrderId)
+		internal static KitchenOrderData GetData(Guid kitchenOrderId)
 		{
-			Data.TryGetValue(OrderId, out KitchenOrderData data);
+			Data.TryGetValue(kitchenOrderId, out KitchenOrderData data);
 
 			return data;
 		}
