@@ -14,7 +14,7 @@ namespace Plugin.AutoClosing.App.Workers
 {
 	public class StorageLimitCloseWorker : BaseWorker
 	{
-		private readonly V2 pluginConfig;
+		private readonly V2 pluginV2;
 		/// <summary>
 		/// This is the width of the window, added on top of each constraint's own limit.
 		/// </summary>
@@ -33,13 +33,13 @@ namespace Plugin.AutoClosing.App.Workers
 			if (config.ClosedTypes.ClosedType.UseOrderStatus())
 			{
 				//Load Constraints from Config
-				pluginConfig = config.Versions.FirstOrDefault(x => x.VersionType == "V2") as V2;
+				pluginV2 = config.Versions.FirstOrDefault(x => x.VersionType == "V2") as V2;
 
 				// Each source's comma-separated OrderTypes becomes one constraint per trimmed
 				// type. "Dine-in, Takeaway" with limit 30 yields two constraints, both limited to
 				// 30 minutes. Sources with no active setting or a limit of zero or less are
 				// skipped.
-				constraints = pluginConfig?.OrderSources
+				constraints = pluginV2?.OrderSources
 					?.Where(x => (x.CloseStorageLimitOrders?.IsActive ?? false)
 						&& x.CloseStorageLimitOrders.StorageLimit > 0)
 					.SelectMany(os => os.CloseStorageLimitOrders.OrderTypes.Split(',').Select(x => x.Trim()).ToList()
