@@ -59,7 +59,7 @@ namespace Plugin.AutoClosing.App.Workers
 			try
 			{
 				// Kitchen orders are read once per tick and matched to orders by BaseOrderId.
-				var kitchenOrders = PluginContext.Operations.GetKitchenOrders().ToList() ?? new List<IKitchenOrder>();
+				var kitchenOrders = PluginContext.Operations.GetKitchenOrders().ToList();
 				var now = DateTime.Now;
 				var credentials = PluginContext.Credentials;
 
@@ -231,7 +231,7 @@ namespace Plugin.AutoClosing.App.Workers
 			// The order is re-fetched for every payment because each unprocess changes it. A
 			// failure on any one payment abandons the whole deletion.
 			foreach (var paymentItem in order.Payments.Where(p => p.Status != PaymentStatus.Deleted
-				&& !(p.Status == PaymentStatus.Declined)).ToList())
+				&& p.Status != PaymentStatus.Declined).ToList())
 			{
 				try
 				{
