@@ -30,7 +30,7 @@ namespace Plugin.AutoClosing.App.Handlers
         private readonly IDisposable subscriptions;
 
         /// <summary>
-        /// Флаг прорисовки в процессе
+        /// Флаг: проход таймера в процессе
         /// </summary>
         private int updateInProgress = 0;
 

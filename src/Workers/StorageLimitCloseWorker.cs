@@ -82,7 +82,7 @@ namespace Plugin.AutoClosing.App.Workers
 						if (diffMinutes > oc.Constraint.StorageLimit
 							&& diffMinutes < MAX_STORAGE_LIMIT_MINUTES + oc.Constraint.StorageLimit)
 						{
-							// Delete payed orders withOut deleted items
+							// Delete paid orders whose items are all unprinted
 							if (oc.Order.Status == OrderStatus.New
 							    && oc.Order.ProcessedPaymentsSum > 0
 							    && oc.Order.Items?.Any() == true
